@@ -53,9 +53,9 @@ public static class SqliteServiceCollectionExtensions
                 ? ReadOptions(provider.GetRequiredService<IConfiguration>(), name ?? "Default")
                 : new SqliteConnectionStringBuilder { DataSource = fileName };
 
-            // Only an absent key gets the default, so an explicit Foreign Keys=False in the
-            // connection string is kept.
-            if (!options.ContainsKey("Foreign Keys"))
+            // Only settings that leave Foreign Keys unset get the default, so an explicit Foreign
+            // Keys=False in the connection string is kept.
+            if (options.ForeignKeys is null)
             {
                 options.ForeignKeys = true;
             }
