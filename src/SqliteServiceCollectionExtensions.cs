@@ -10,7 +10,6 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Ixvidor.Core;
-using Ixvidor.Data;
 
 namespace Ixvidor.Data.Sqlite;
 
